@@ -1,0 +1,22 @@
+using Common.Message.TerminalMessages.InventorySimCard;
+using Framework.Core;
+using Framework.Definitions.Transform;
+using SOLRANEX.DBHelper;
+
+namespace SOLRANEX.TerminalManagement
+{
+    public class FetchInventorySimCard : FetchInventorySimCard<FetchInventorySimCardReq, FetchInventorySimCardRes>
+    {
+
+    }
+    public class FetchInventorySimCard<T, R> : TransformOperationBase<T, R>
+        where T : FetchInventorySimCardReq, new()
+        where R : FetchInventorySimCardRes, new()
+    {
+        protected override void Execute(T requestParameter, R responseParameter)
+        {
+            responseParameter.InventSimCard = InventorySIMCardDBHelper.GetInventorySIMCard(requestParameter.InventoryId);
+            responseParameter.Success = Framework.Definitions.SuccessEnum.Success;
+        }
+    }
+}

@@ -1,0 +1,8 @@
+using Common.Message.TerminalMessages;
+
+namespace SOLRANEX.TerminalManagement
+{
+    public class BuildConfigurationProfile : BuildConfigurationProfile<BuildConfigurationProfileReq, BuildConfigurationProfileRes>
+    {
+    }
+}
