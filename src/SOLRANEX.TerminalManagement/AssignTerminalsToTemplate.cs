@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using SOLRANEX.EntityDBHelper;
 using Framework.Core;
-using Framework.Core.Helper;
 using Common.Message.TerminalMessages;
 using Common.DbPropertyLayer;
 using Common.Exceptions;

@@ -1,9 +1,7 @@
 using Common.DbPropertyLayer;
 using Common.Message.TerminalMessages;
-using Common.Message.Utilities;
 using Framework.Core;
 using Framework.Definitions;
-using Framework.Definitions.Transform;
 using SOLRANEX.DBHelper;
 
 namespace SOLRANEX.TerminalManagement

@@ -1,10 +1,6 @@
-using Common.Constants.Messages.University;
-using Common.Constants.ScriptTypes;
 using Common.DbPropertyLayer;
 using Common.Exceptions;
 using Common.Message.TerminalMessages;
-using Common.Message.WCFHosts;
-using Common.Message.WCFHosts.ReqResponse;
 using SOLRANEX.Utilities;
 using Framework.Core;
 using Framework.Definitions;

@@ -15,7 +15,6 @@ using Common.Exceptions;
 using Common.Message.TerminalMessages;
 using Framework.Core;
 using Framework.Definitions;
-using Framework.Definitions.Transform;
 using Framework.Manager;
 using Newtonsoft.Json;
 using SOLRANEX.DBHelper;

@@ -3,7 +3,6 @@ using Common.Constants;
 using Common.DbPropertyLayer;
 using Common.Exceptions;
 using Common.Message;
-using Common.Message.Framework.core;
 using Common.Message.IntegrationMessages.PWMS;
 using Common.Message.MerchantMessages;
 using Common.Message.SwitchMessages;
@@ -72,7 +71,7 @@ namespace SOLRANEX.TerminalManagement
         public override void FillCurrentDataForAudit(T request)
         {
             serviceLogs.AppendLine(string.Format("--- Start FillCurrentDataForAudit TerminalId:{0} - NodeId: {1} - Date {2}", request.Terminal.TerminalId, request.Terminal.NodeId, DateTime.Now));
-            DeployTerminalReq terminalData = new DeployTerminalReq();
+            T terminalData = new T();
             Terminal terminal = null;
             if (request.Terminal.NodeId > 0)
             {
@@ -99,7 +98,7 @@ namespace SOLRANEX.TerminalManagement
                 terminalData.MerchantsBranch = new string[] { };
 
             }
-            base.CurrentDataForAudit = (T)terminalData;
+            base.CurrentDataForAudit = terminalData;
             serviceLogs.AppendLine(string.Format("--- End FillCurrentDataForAudit TerminalId:{0} - NodeId: {1} - Date {2}", request.Terminal.TerminalId, request.Terminal.NodeId, DateTime.Now));
         }
 

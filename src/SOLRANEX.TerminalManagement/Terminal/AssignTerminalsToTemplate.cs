@@ -1,5 +1,4 @@
 using Common.Message.TerminalMessages;
-using Common.Message.TerminalMessages.Models;
 using Framework.Core;
 using SOLRANEX.DBHelper;
 

@@ -10,6 +10,8 @@ using System.Transactions;
 
 namespace SOLRANEX.TerminalManagement
 {
+    public class SaveInventoryTerminal : SaveInventoryTerminal<SaveInventoryTerminalReq, SaveInventoryTerminalRes> { }
+
     public class SaveInventoryTerminal<T, R> : TransformOperationBase<T,R> 
         where T : SaveInventoryTerminalReq, new() where R : SaveInventoryTerminalRes, new()
     {

@@ -1,6 +1,5 @@
 using Common.Message.TerminalMessages.InventorySimCard;
 using Framework.Core;
-using Framework.Definitions.Transform;
 using SOLRANEX.DBHelper;
 
 namespace SOLRANEX.TerminalManagement

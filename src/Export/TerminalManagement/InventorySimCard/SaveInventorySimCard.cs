@@ -2,7 +2,6 @@ using Common.Constants;
 using Common.Exceptions;
 using Common.Message.TerminalMessages.InventorySimCard;
 using Framework.Core;
-using Framework.Definitions.Transform;
 using SOLRANEX.DBHelper;
 
 namespace SOLRANEX.TerminalManagement

@@ -6,4 +6,10 @@ namespace SOLRANEX.TerminalManagement
     {
 
     }
+
+    public class SaveTerminal<T, R> : DeployTerminal<T, R>
+        where T : SaveTerminalReq, new()
+        where R : SaveTerminalRes, new()
+    {
+    }
 }
