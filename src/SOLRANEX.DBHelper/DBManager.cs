@@ -58,7 +58,7 @@ namespace SOLRANEX.DBHelper
             return Query<T>(sql, parameters);
         }
 
-        /// <summary>Inserts the entity when its key is not set, else updates its row; returns the key and sets it on the entity.</summary>
+        /// <summary>Inserts the entity when its key is not set, else updates its row; returns the key.</summary>
         public static long Save<T>(T entity)
         {
             string table = TableName(typeof(T));
@@ -74,10 +74,8 @@ namespace SOLRANEX.DBHelper
                     string.Join(", ", properties.Select(p => p + " = @" + p)), key.Name), entity);
                 return keyValue;
             }
-            keyValue = First<long>(string.Format("INSERT INTO {0} ({1}) VALUES ({2}) RETURNING {3}", table,
+            return First<long>(string.Format("INSERT INTO {0} ({1}) VALUES ({2}) RETURNING {3}", table,
                 string.Join(", ", properties), string.Join(", ", properties.Select(p => "@" + p)), key.Name), entity);
-            key.SetValue(entity, Convert.ChangeType(keyValue, key.PropertyType));
-            return keyValue;
         }
 
         public static void Delete<T>(T entity)

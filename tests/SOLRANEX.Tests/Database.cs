@@ -1,5 +1,8 @@
 using System;
+using System.ComponentModel.DataAnnotations;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using Common.DbPropertyLayer;
 using Hangfire;
 using Npgsql;
@@ -41,9 +44,12 @@ namespace SOLRANEX.Tests
             UserId = (int)DBManager.Save(user);
         }
 
+        /// <summary>Inserts the row and sets its key on the entity.</summary>
         public static T Insert<T>(T entity)
         {
-            DBManager.Save(entity);
+            long id = DBManager.Save(entity);
+            PropertyInfo key = typeof(T).GetProperties().FirstOrDefault(p => p.GetCustomAttribute<KeyAttribute>() != null) ?? typeof(T).GetProperty("Id");
+            key.SetValue(entity, Convert.ChangeType(id, key.PropertyType));
             return entity;
         }
     }
