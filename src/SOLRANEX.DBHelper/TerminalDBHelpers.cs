@@ -227,7 +227,7 @@ namespace SOLRANEX.DBHelper
                     break;
                 default:
                     sql = "SELECT count(*) FROM TransactionRequest r JOIN Terminal t ON t.NodeId = r.NodeId WHERE r.MerchantRefId = @merchantRefId" +
-                        " AND (@terminalTypeId IS NULL OR t.TerminalTypeId = @terminalTypeId) AND (@fromDate IS NULL OR r.RequestDate >= @fromDate) AND (@toDate IS NULL OR r.RequestDate <= @toDate)";
+                        " AND (@terminalTypeId IS NULL OR t.TerminalTypeId = @terminalTypeId) AND (@fromDate::timestamp IS NULL OR r.RequestDate >= @fromDate::timestamp) AND (@toDate::timestamp IS NULL OR r.RequestDate <= @toDate::timestamp)";
                     break;
             }
             return new EntityCount { Count = DBManager.First<int>(sql, new { id, merchantRefId, terminalTypeId, fromDate, toDate }) };

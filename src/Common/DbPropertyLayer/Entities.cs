@@ -481,6 +481,14 @@ namespace Common.DbPropertyLayer
         public bool IsDeleted { get; set; }
     }
 
+    public class TransactionRequest
+    {
+        public int Id { get; set; }
+        public int NodeId { get; set; }
+        public int MerchantRefId { get; set; }
+        public DateTime RequestDate { get; set; } = DateTime.Now;
+    }
+
     public class EntityCount
     {
         public int Count { get; set; }
