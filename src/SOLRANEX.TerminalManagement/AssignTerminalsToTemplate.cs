@@ -61,6 +61,7 @@ namespace SOLRANEX.TerminalManagement
                 {
                     foreach (int terminalNodeId in requestParameter.AssignedTerminals)
                     {
+                        ChangedConfParams.Clear();
                         var terminal = TerminalDBHelper.GetTerminal(terminalNodeId);
 
                         var model = AssignTemplateToTerminal(CurrentTemplate, terminal, requestParameter);

@@ -47,10 +47,10 @@ namespace SOLRANEX.TerminalManagement
             {
                 Id = i.Id,
                 Serial_Number = i.SerialNumber.UnicodeSpecialCharacters(),
-                Purchased_Date = i.PurchasedDate.ToString("dddd, MMMM d,yyyy h:mm:ss tt"),
+                Purchased_Date = i.PurchasedDate.ToString("dddd, MMMM d,yyyy h:mm:ss tt").UnicodeSpecialCharacters(),
                 Status = i.Status,
                 Terminal_Type = i.TerminalType,
-                Deploy_Date = i.DeployDate == null ? "" : i.DeployDate.Value.ToString("dddd, MMMM d,yyyy h:mm:ss tt")
+                Deploy_Date = i.DeployDate == null ? "" : i.DeployDate.Value.ToString("dddd, MMMM d,yyyy h:mm:ss tt").UnicodeSpecialCharacters()
             });
             System.Text.StringBuilder success = new System.Text.StringBuilder();
             success.AppendLine("Id,Serial_Number,Purchased_Date,Status,Terminal_Type,Deploy_Date");

@@ -54,10 +54,11 @@ namespace SOLRANEX.Tests
             File.WriteAllLines(path, new[] { Header }.Concat(rows));
             var upload = new ValidateBulkTerminal().ExecuteOperation(new ValidateBulkTerminalReq
             {
-                IsFromPortal = true, FileName = Path.GetFileName(path), FilePath = path, Terminals = "uploaded", BankId = merchant.BankId.Value, TerminalCount = rows.Length, CurrentUserId = db.UserId
+                IsFromPortal = true, FileName = Path.GetFileName(path), FilePath = path, Terminals = "uploaded", BankId = merchant.BankId.Value, TerminalCount = rows.Length, UserId = db.UserId
             });
             Assert.Equal(SuccessEnum.Success, upload.Success);
-            Assert.Equal((11, 1), (BulkTerminalMasterDBHelper.GetBulkTerminalMaster(upload.TicketId).Status.Value, BulkActionsDBHelper.GetBulkActions(null, null, upload.TicketId, null).StatusId));
+            var master = BulkTerminalMasterDBHelper.GetBulkTerminalMaster(upload.TicketId);
+            Assert.Equal((11, 1, db.UserId), (master.Status.Value, BulkActionsDBHelper.GetBulkActions(null, null, upload.TicketId, null).StatusId, master.UserId));
             var validated = new ValidateBulkTerminal().ExecuteOperation(new ValidateBulkTerminalReq { BulkTerminalMasterId = upload.TicketId, CurrentUserId = db.UserId });
             Assert.Equal(SuccessEnum.Success, validated.Success);
             return upload.TicketId;

@@ -202,26 +202,29 @@ namespace SOLRANEX.Tests
         {
             var source = NewProfile("A");
             var target = NewProfile("Z");
+            var second = NewProfile("Y");
             DBManager.Execute("UPDATE ConfigurationProfileParamter SET ParamterValue = 'fr' WHERE ConfigurationProfileId = @Id AND ParameterId = @Language", new { source.Id, source.Language });
             var template = Database.Insert(new TerminalTemplate { TemplateName = "Assign", TerminalType_Id = 101, ConfigurationProfile_Id = source.Id });
             var terminal = NewTerminal(31000004, target.Id);
+            var other = NewTerminal(31000005, second.Id);
             Database.Insert(new Merchant { MerchantId = 660001, MerchantName = "Assign Shop", IsTerminalsActive = true });
             DBManager.Execute("INSERT INTO TerminalMerchant (NodeId, MerchantRefId, IsPrimary) SELECT @NodeId, MerchantRefId, true FROM Merchant WHERE MerchantId = 660001", terminal);
 
             var res = new AssignTerminalsToTemplate().ExecuteOperation(new AssignTerminalsToTemplateReq
             {
-                TemplateId = template.Id, AssignedTerminals = new List<int> { terminal.NodeId }, SessionIdentifier = "assign-1", IPAddress = "127.0.0.1", UserName = "tester", UserId = db.UserId, CurrentUserId = db.UserId
+                TemplateId = template.Id, AssignedTerminals = new List<int> { terminal.NodeId, other.NodeId }, SessionIdentifier = "assign-1", IPAddress = "127.0.0.1", UserName = "tester", UserId = db.UserId, CurrentUserId = db.UserId
             });
 
             Assert.Equal(SuccessEnum.Success, res.Success);
-            var model = res.UpdatedTerminals.Single();
+            var model = res.UpdatedTerminals.First();
             Assert.Contains("MerchantId=\"660001\"", model.ConfigurationContent);
             var values = ConfigurationProfileParamtersDBHelper.GetAllConfigurationProfileParamters(target.Id);
             Assert.Contains(values, v => v.ParameterId == source.Language && v.ParamterValue == "fr");
             var state = new SearchUpdateTerminalState().ExecuteOperation(new SearchUpdateTerminalStateReq { TerminalTemplateId = template.Id, CurrentUserId = db.UserId });
-            Assert.Equal((1, 1, 0), (state.TotalCount, state.NotUpdatedCount, state.UpdatedCount));
+            Assert.Equal((2, 2, 0), (state.TotalCount, state.NotUpdatedCount, state.UpdatedCount));
             Assert.NotNull(ConfigurationProfilesDBHelper.GetConfigurationProfile(target.Id).CompressedVersionMd5);
-            Assert.NotEmpty(DBManager.Query<string>("SELECT ActionValue FROM AuditConfigurationChangeAction WHERE ConfigurationProfileId = @Id", new { target.Id }));
+            int Actions(Profile p) => DBManager.First<int>("SELECT COUNT(*) FROM AuditConfigurationChangeAction WHERE ConfigurationProfileId = @Id", new { p.Id });
+            Assert.Equal((4, 4), (Actions(target), Actions(second)));
 
             new AssignTerminalsToTemplate().ExecuteOperation(new AssignTerminalsToTemplateReq { TemplateId = template.Id, AssignedTerminals = new List<int>(), CurrentUserId = db.UserId });
             Assert.Empty(TerminalAssignedTemplatesDBHelper.GetTemplateAssignedTerminals(template.Id));

@@ -1,4 +1,5 @@
 using System;
+using System.Data;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -8,6 +9,7 @@ using Common.Message.TerminalMessages.InventorySimCard;
 using Framework.Definitions;
 using SOLRANEX.DBHelper;
 using SOLRANEX.TerminalManagement;
+using SOLRANEX.Utilities;
 using Xunit;
 
 namespace SOLRANEX.Tests
@@ -66,7 +68,7 @@ namespace SOLRANEX.Tests
         public void PaperRolls_HistoryForAddAndEditAndDeleteRemovesIt()
         {
             var roll = new InventoryItems_PaperRoll { Location = "Cairo, Store 1", BankId = 3, Qty = 10 };
-            new SaveInventoryPaperRoll().ExecuteOperation(new SaveInventoryPaperRollReq { InventPaperRoll = roll, AddedDeductedQty = 10, CurrentUserId = db.UserId, UserId = db.UserId });
+            new SaveInventoryPaperRoll().ExecuteOperation(new SaveInventoryPaperRollReq { InventPaperRoll = roll, AddedDeductedQty = 10, CurrentUserId = db.UserId });
             roll.Id = DBManager.First<int>("SELECT Id FROM InventoryItems_PaperRoll WHERE Location = @Location", roll);
             roll.Qty = 7;
             new SaveInventoryPaperRoll().ExecuteOperation(new SaveInventoryPaperRollReq { InventPaperRoll = roll, AddedDeductedQty = -3, TrxType = "Deduct", CurrentUserId = db.UserId });
@@ -74,6 +76,7 @@ namespace SOLRANEX.Tests
             var history = new SearchInventoryPaperRollHistory().ExecuteOperation(new SearchInventoryPaperRollHistoryReq { InventoryPaperRollId = roll.Id, CurrentUserId = db.UserId });
             Assert.Equal(2, history.TotalCount);
             Assert.Equal(new[] { "Edit/Deduct/-3", "Add/Add/10" }, history.InventoryPaperRollHistoryList.Select(h => h.Reason + "/" + h.TrxType + "/" + h.Qty));
+            Assert.All(history.InventoryPaperRollHistoryList, h => Assert.Equal(db.UserId, h.UserId));
             Assert.Equal(7, new FetchInventoryPaperRoll().ExecuteOperation(new FetchInventoryPaperRollReq { InventoryId = roll.Id, CurrentUserId = db.UserId }).InventPaperRoll.Qty);
             Assert.Contains(new FetchAllInventoryPaperRoll().ExecuteOperation(new FetchAllInventoryPaperRollReq { CurrentUserId = db.UserId }).InventoryPaperRolls, r => r.Id == roll.Id);
 
@@ -143,9 +146,12 @@ namespace SOLRANEX.Tests
                 new FetchAllInventoryTerminalReq { IsForDeploy = true, MerchantRefId = merchant.MerchantRefId, CurrentUserId = db.UserId }).InventoryTerminals.Select(t => t.SerialNumber));
 
             new SOLRANEX.TerminalManagement.SearchInventoryTerminal().ExecuteOperation(new SearchInventoryTerminalReq { BankId = 44, IsForExport = true, CurrentUserId = db.UserId });
-            string csv = WaitForExport("InventoryTerminalReport");
-            Assert.Contains(",\"A,1\",", csv);
-            Assert.Equal(4, csv.Trim().Split('\n').Length);
+            string path = Path.Combine(Database.Folder, "inventory-terminals.csv");
+            File.WriteAllText(path, WaitForExport("InventoryTerminalReport"));
+            var rows = CSVHandler.DataTableFromCSV(path, out var errors, out bool isValid, out _, out _).Rows.Cast<DataRow>();
+            Assert.True(isValid, string.Join(" ", errors));
+            Assert.Equal(new[] { "A,1", "A2", "A3" }, rows.Select(r => (string)r["Serial_Number"]).OrderBy(s => s));
+            Assert.All(rows, r => Assert.Equal(DateTime.Today.ToString("dddd, MMMM d,yyyy h:mm:ss tt"), r["Purchased_Date"]));
         }
     }
 }

@@ -70,6 +70,7 @@ namespace Framework.Core
                         response.Errors = new List<string> { "Unauthorized" };
                         return response;
                     }
+                    request.CurrentUserId = request.UserId = profile.UserId;
                 }
 
                 FillPipelineData(request);
