@@ -274,7 +274,7 @@ namespace SOLRANEX.DBHelper
         /// <summary>The first audit of the session, or null.</summary>
         public static AuditactionLog GetAuditActionsBySessionIdSelectOne(string sessionId, int userId = 0, long bankId = 0)
         {
-            return DBManager.First<AuditactionLog>("SELECT Id AS AuditId, SessionId FROM Audit WHERE SessionId = @sessionId AND (@userId = 0 OR UserId = @userId) ORDER BY Id LIMIT 1",
+            return DBManager.First<AuditactionLog>("SELECT Id AS AuditId FROM Audit WHERE SessionId = @sessionId AND (@userId = 0 OR UserId = @userId) ORDER BY Id LIMIT 1",
                 new { sessionId, userId });
         }
     }

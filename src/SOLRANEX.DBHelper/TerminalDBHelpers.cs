@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Common.Constants;
 using Framework.Definitions;
 using Common.DbPropertyLayer;
-using Common.Message.TerminalMessages;
 
 namespace SOLRANEX.DBHelper
 {
@@ -86,7 +85,7 @@ namespace SOLRANEX.DBHelper
     {
         public static List<TerminalMerchantDetails> GetTerminalMerchantByNodeId(int nodeId)
         {
-            return DBManager.Query<TerminalMerchantDetails>("SELECT tm.NodeId, tm.MerchantRefId, tm.IsPrimary, tm.MerchantBranchId, m.IsPayLink, m.MerchantName" +
+            return DBManager.Query<TerminalMerchantDetails>("SELECT tm.MerchantRefId, tm.IsPrimary, tm.MerchantBranchId, m.IsPayLink" +
                 " FROM TerminalMerchant tm JOIN Merchant m ON m.MerchantRefId = tm.MerchantRefId WHERE tm.NodeId = @nodeId ORDER BY tm.IsPrimary DESC, tm.Id", new { nodeId });
         }
     }

@@ -15,10 +15,6 @@ namespace SOLRANEX.UserManagement
     {
         protected override void ValidateRequest(RegisterUserReq requestParameter)
         {
-            if (string.IsNullOrWhiteSpace(requestParameter.UserName) || string.IsNullOrEmpty(requestParameter.Password))
-            {
-                throw new SOLRANEXSystemException(Common.Constants.MwServerConstants.InvalidRequest);
-            }
             if (UserProfileDBHelper.GetUserProfileWithDeletedByUserName(requestParameter.UserName) != null)
             {
                 throw new SOLRANEXBusinessException("The Username is already used before");
@@ -27,7 +23,7 @@ namespace SOLRANEX.UserManagement
 
         protected override void Execute(RegisterUserReq requestParameter, RegisterUserRes responseParameter)
         {
-            responseParameter.NewUserId = UserProfileDBHelper.SaveUserProfile(new UserProfile
+            UserProfileDBHelper.SaveUserProfile(new UserProfile
             {
                 UserName = requestParameter.UserName,
                 PasswordHash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(requestParameter.Password))),

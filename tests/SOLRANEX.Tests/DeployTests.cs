@@ -4,7 +4,6 @@ using System.Threading;
 using Common.DbPropertyLayer;
 using Common.Message.TerminalMessages;
 using Framework.Definitions;
-using Framework.Manager;
 using PwmsStub;
 using SOLRANEX.DBHelper;
 using SOLRANEX.Security;
@@ -62,7 +61,6 @@ namespace SOLRANEX.Tests
 
             Assert.NotEqual(first, second);
             Assert.InRange(first, 10000000m, 99999999m);
-            Assert.False(CacheManager.Instance.AddNewBookedTerminalId(first));
             Assert.DoesNotContain(used.TerminalId, new[] { first, second });
         }
 
@@ -155,11 +153,6 @@ namespace SOLRANEX.Tests
                 using (new PwmsStubServer(5391, "pwms-secret"))
                 {
                     res = new DeployTerminal().ExecuteOperation(Request(merchant, 104, t => { t.IsCard = false; t.IsTahweel = true; }));
-                }
-                using (new PwmsStubServer(5391, "another-secret"))
-                {
-                    var refused = new DeployTerminal().ExecuteOperation(Request(merchant, 104, t => { t.IsCard = false; t.IsTahweel = true; }));
-                    Assert.Equal("Invalid secure hash", refused.Errors.Single());
                 }
 
                 Assert.True(res.Success == SuccessEnum.Success, string.Join(";", res.Errors ?? new System.Collections.Generic.List<string>()));

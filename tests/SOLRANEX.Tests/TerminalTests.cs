@@ -3,6 +3,7 @@ using System.Linq;
 using Common.DbPropertyLayer;
 using Common.Message.TerminalMessages;
 using Framework.Definitions;
+using SOLRANEX.DBHelper;
 using SOLRANEX.Security;
 using SOLRANEX.TerminalManagement;
 using Xunit;
@@ -60,7 +61,8 @@ namespace SOLRANEX.Tests
             var mvisa = Database.Insert(new mVisaAccount { AccountId = RC4DataEncryption.EncryptData("4000111122223333"), MerchantAccountId = RC4DataEncryption.EncryptData("M4000") });
             var qr = WithMerchant(new Terminal { TerminalId = 41000002, TerminalTypeId = 104, WalletAccountId = wallet.Id, mVisaAccountId = mvisa.Id }, merchant);
             var installment = WithMerchant(new Terminal { TerminalId = 41000003, TerminalTypeId = 106 }, merchant);
-            Database.Insert(new TransactionRequest { NodeId = installment.NodeId, MerchantRefId = merchant.MerchantRefId });
+            string addRequest = "INSERT INTO TransactionRequest (NodeId, MerchantRefId) VALUES (@NodeId, @MerchantRefId)";
+            DBManager.Execute(addRequest, new { installment.NodeId, merchant.MerchantRefId });
 
             var res = Fetch(qr.NodeId);
 
@@ -68,7 +70,7 @@ namespace SOLRANEX.Tests
             Assert.Equal(("4000111122223333", "M4000"), (res.TerminalmVisaAccount.AccountId, res.TerminalmVisaAccount.MerchantAccountId));
             Assert.True(res.CanBeDeleted);
             Assert.False(Fetch(installment.NodeId).CanBeDeleted);
-            Database.Insert(new TransactionRequest { NodeId = installment.NodeId, MerchantRefId = merchant.MerchantRefId });
+            DBManager.Execute(addRequest, new { installment.NodeId, merchant.MerchantRefId });
             Assert.True(Fetch(installment.NodeId).CanBeDeleted);
         }
 

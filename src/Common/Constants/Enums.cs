@@ -8,7 +8,7 @@ namespace Common.Constants
 
     public enum InventoryItemStatusType { Deployed = 1, Deleted = 2, InStock = 3, InMaintainence = 4, TerminatedLost = 5 }
 
-    public enum InventoryStatusEnum { Active = 1, Deleted = 2 }
+    public enum InventoryStatusEnum { Active = 1 }
 
     public enum TerminalModels { Unknown = 0, Ingenico = 1, Verifone = 2, Pax = 3, Sunmi = 4 }
 
@@ -28,13 +28,13 @@ namespace Common.Constants
         Running = 12, Processing = 12, StoppedByUser = 13, Cancelled = 14, Completed = 15, Saved = 16, SavedWithErrors = 17, SavedFailed = 18
     }
 
-    public enum BulkTerminalDetailsRecordStatus { Validated = 2, NotValid = 3, Processing = 20, SavedSuccessfully = 21, SavedFailed = 22 }
+    public enum BulkTerminalDetailsRecordStatus { Validated = 2, Processing = 20, SavedSuccessfully = 21, SavedFailed = 22 }
 
     public enum TerminalExportBulkActionStatusEnum { ReadyToValidate = 1, ValidatedSuccess = 2, ValidatedFailed = 3, ValidatedFailedWithPartialSave = 6, Error = 7 }
 
     public enum BulkActionsStatusEnum { TerminalsUploaded = 8, TerminalsUploadFailed = 9 }
 
-    public enum SystemUserType { Admin, BankUser, Terminal }
+    public enum SystemUserType { Terminal }
 
     public enum SecureHashKeys { MobileNumber, MID, Merchant_Name, IdentificationNumber, ChannelId }
 }

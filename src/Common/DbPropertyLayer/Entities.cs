@@ -168,12 +168,10 @@ namespace Common.DbPropertyLayer
 
     public class TerminalMerchantDetails
     {
-        public int NodeId { get; set; }
         public int MerchantRefId { get; set; }
         public bool IsPrimary { get; set; }
         public long? MerchantBranchId { get; set; }
         public bool IsPayLink { get; set; }
-        public string MerchantName { get; set; }
     }
 
     public class Merchant
@@ -386,13 +384,11 @@ namespace Common.DbPropertyLayer
         public string UserName { get; set; }
         public int UserId { get; set; }
         public string Data { get; set; }
-        public DateTime AuditDate { get; set; } = DateTime.Now;
     }
 
     public class AuditactionLog
     {
         public int AuditId { get; set; }
-        public string SessionId { get; set; }
     }
 
     public class TerminalActivationAudit
@@ -479,14 +475,6 @@ namespace Common.DbPropertyLayer
         public int? TerminalNodeId { get; set; }
         public int NotificationMethod { get; set; }
         public bool IsDeleted { get; set; }
-    }
-
-    public class TransactionRequest
-    {
-        public int Id { get; set; }
-        public int NodeId { get; set; }
-        public int MerchantRefId { get; set; }
-        public DateTime RequestDate { get; set; } = DateTime.Now;
     }
 
     public class EntityCount

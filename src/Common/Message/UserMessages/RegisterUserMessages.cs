@@ -13,5 +13,5 @@ namespace Common.Message.UserMessages
         public int NotificationMethod { get; set; }
     }
 
-    public class RegisterUserRes : ResponseBase { public int NewUserId { get; set; } }
+    public class RegisterUserRes : ResponseBase { }
 }
