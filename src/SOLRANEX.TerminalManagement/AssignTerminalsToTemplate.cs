@@ -59,6 +59,7 @@ namespace SOLRANEX.TerminalManagement
             {
                 if (requestParameter.AssignedTerminals != null && requestParameter.AssignedTerminals.Any())
                 {
+                    TemplateAssignedTerminals.Where(p => !requestParameter.AssignedTerminals.Contains(p.TerminalNodeId)).ToList().ForEach(p => TerminalAssignedTemplatesDBHelper.Delete(p));
                     foreach (int terminalNodeId in requestParameter.AssignedTerminals)
                     {
                         ChangedConfParams.Clear();
@@ -89,6 +90,11 @@ namespace SOLRANEX.TerminalManagement
             bool isUpdated = false;
             TerminalNodesModel model = null;
 
+            if (node == null)
+            {
+                return model;
+            }
+
             if (!TemplateAssignedTerminals.Any(a => a.TerminalNodeId == node.NodeId))
             {
                 List<TerminalAssignedTemplate> templates = TerminalAssignedTemplatesDBHelper.GetTerminalAssignedTemplates(node.NodeId);
@@ -109,6 +115,10 @@ namespace SOLRANEX.TerminalManagement
                 if (node.ConfigurationProfile_Id.HasValue)
                 {
                     isUpdated = UpdateConfigurationProfile(TerminalTemplate.ConfigurationProfile_Id, node.ConfigurationProfile_Id.Value, Convert.ToString(node.TerminalId));
+                }
+                if (!isUpdated)
+                {
+                    UpdateTerminalConfigurationUpdates(node, TerminalTemplate.Id, requestParameter);
                 }
             }
             else if (node.ConfigurationProfile_Id.HasValue)

@@ -57,6 +57,10 @@ namespace SOLRANEX.TerminalManagement
                             responseParameter.TabParameterList.Add(configTabModel);
                         }
                     }
+                    else
+                    {
+                        continue;
+                    }
 
                     ConfigParametersEnum configParameterEnum = new ConfigParametersEnum();
                     Enum.TryParse(param.Name, out configParameterEnum);

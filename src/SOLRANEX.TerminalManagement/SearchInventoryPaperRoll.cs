@@ -2,7 +2,9 @@ using Common.DbPropertyLayer;
 using Common.Message.TerminalMessages;
 using Framework.Core;
 using Framework.Definitions;
+using Framework.Manager;
 using SOLRANEX.DBHelper;
+using SOLRANEX.Utilities;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
@@ -42,6 +44,10 @@ namespace SOLRANEX.TerminalManagement
             {
                 task.Wait();
             }
+            else
+            {
+                task.ContinueWith(t => LogManager.LogException(t.Exception), TaskContinuationOptions.OnlyOnFaulted);
+            }
 
 
             responseParameter.Success = SuccessEnum.Success;
@@ -74,7 +80,7 @@ namespace SOLRANEX.TerminalManagement
                     foreach (var item in inventPaperRolls)
                     {
                         index++;
-                        sb.AppendLine(string.Format("{0},{1},{2},{3}", item.Id, item.Location,item.Bank,item.Qty));
+                        sb.AppendLine(string.Format("{0},{1},{2},{3}", item.Id, item.Location.UnicodeSpecialCharacters(),item.Bank,item.Qty));
                     }
                 }
             }

@@ -4,6 +4,7 @@ using Common.Message.TerminalMessages;
 using SOLRANEX.Utilities;
 using Framework.Core;
 using Framework.Definitions;
+using Framework.Manager;
 using System.Linq;
 using System.Threading.Tasks;
 
@@ -37,6 +38,8 @@ namespace SOLRANEX.TerminalManagement
             });
             if (requestParameter.IsForExport == false)
                 task.Wait();
+            else
+                task.ContinueWith(t => LogManager.LogException(t.Exception), TaskContinuationOptions.OnlyOnFaulted);
 
             responseParameter.Success = SuccessEnum.Success;
         }

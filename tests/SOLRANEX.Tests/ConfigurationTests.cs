@@ -64,6 +64,8 @@ namespace SOLRANEX.Tests
         {
             var p = NewProfile("B");
             Database.Insert(new Host { HostName = "Gateway", IsGateway = true, CommunicationMessageFormatId = 1 });
+            var untabbed = Database.Insert(new Parameter { Name = "Untabbed", Type = "String", DisplayOrder = 1 });
+            Database.Insert(new ConfigurationProfileParamter { ConfigurationProfileId = p.Id, ParameterId = untabbed.RefrenceId, ParamterValue = "u" });
 
             var res = new BuildConfigurationProfile().ExecuteOperation(new BuildConfigurationProfileReq { ConfigProfileId = p.Id, IsTerminal = true, CurrentUserId = db.UserId });
 
@@ -84,6 +86,11 @@ namespace SOLRANEX.Tests
             var p = NewProfile("S");
             var terminal = NewTerminal(31000001, p.Id);
             Database.Insert(new InventoryTerminal { SerialNumber = "CFG-1", TerminalTypeId = 101, StatusId = 1, PurchasedDate = DateTime.Today, TerminalNodeId = terminal.NodeId });
+            for (int i = 0; i < 2; i++)
+            {
+                Database.Insert(new ConfigurationProfileParamter { ConfigurationProfileId = p.Id, ParameterId = p.Table, ParamterValue = "A000000009", RowId = 3, ColoumnId = 1 });
+            }
+            var timeout = Database.Insert(new Parameter { Name = "Timeout", Type = "String", ParamtersUiTabId = 1 });
             var form = new Dictionary<string, object>
             {
                 ["ConfigurationProfileId"] = p.Id,
@@ -91,6 +98,8 @@ namespace SOLRANEX.Tests
                 ["TerminalFileList"] = "[]",
                 ["TC_" + p.Table + "_1_1"] = "A000000004",
                 ["TC_" + p.Table + "_2_1"] = "A000000005",
+                ["TC_" + p.Table + "_3_1"] = "A000000009",
+                ["p_" + timeout.RefrenceId] = "30",
                 ["p_" + p.Language] = "ar",
                 ["p_" + p.Hosts] = new[] { "2", "3" }
             };
@@ -102,7 +111,8 @@ namespace SOLRANEX.Tests
 
             Assert.Equal(SuccessEnum.Success, res.Success);
             var values = ConfigurationProfileParamtersDBHelper.GetAllConfigurationProfileParamters(p.Id);
-            Assert.Equal(new[] { "A000000004", "A000000005" }, values.Where(v => v.ParameterId == p.Table).OrderBy(v => v.RowId).Select(v => v.ParamterValue));
+            Assert.Equal(new[] { "A000000004", "A000000005", "A000000009" }, values.Where(v => v.ParameterId == p.Table).OrderBy(v => v.RowId).Select(v => v.ParamterValue));
+            Assert.Equal("30", values.Single(v => v.ParameterId == timeout.RefrenceId).ParamterValue);
             Assert.Equal("ar", values.Single(v => v.ParameterId == p.Language).ParamterValue);
             Assert.Equal(new[] { "2", "3" }, values.Where(v => v.ParameterId == p.Hosts).Select(v => v.ParamterValue).OrderBy(v => v));
             Assert.DoesNotContain(values, v => v.ParameterId == p.File);
@@ -110,7 +120,7 @@ namespace SOLRANEX.Tests
             Assert.False(TerminalDBHelper.GetTerminal(terminal.NodeId).IsUpdated);
 
             var history = new SearchConfigHistory().ExecuteOperation(new SearchConfigHistoryReq { ConfigurationProfileId = p.Id, PageSize = 0, CurrentUserId = db.UserId });
-            Assert.Equal(new[] { "File Delete", "Parameter Add", "Parameter Add", "Parameter Add", "Parameter Change", "Parameter Change", "Parameter Delete" },
+            Assert.Equal(new[] { "File Delete", "Parameter Add", "Parameter Add", "Parameter Add", "Parameter Add", "Parameter Change", "Parameter Change", "Parameter Delete" },
                 history.ChangeActions.Select(a => a.ActionName).OrderBy(a => a));
             Assert.Contains(history.ChangeActions, a => a.ActionValue == "Language" + "S label: from en to ar on terminal 31000001");
 
@@ -179,6 +189,8 @@ namespace SOLRANEX.Tests
 
             Assert.Equal(SuccessEnum.Success, saved.Success);
             Assert.Equal("A template with the same name already exists", taken.Errors.Single());
+            var noDefault = new SaveTerminalTemplate().ExecuteOperation(new SaveTerminalTemplateReq { Template = new TerminalTemplate { TemplateName = "Web", TerminalType_Id = 103 }, CurrentUserId = db.UserId });
+            Assert.Equal("Please select a terminal type that has a default template", noDefault.Errors.Single());
             var template = TerminalTemplateDBHelper.CheckTerminalTemplateName(0, "Branch ATM");
             Assert.NotEqual(p.Id, template.ConfigurationProfile_Id);
             Assert.Equal(5, ConfigurationProfileParamtersDBHelper.GetAllConfigurationProfileParamters(template.ConfigurationProfile_Id).Count);
@@ -226,6 +238,8 @@ namespace SOLRANEX.Tests
             int Actions(Profile p) => DBManager.First<int>("SELECT COUNT(*) FROM AuditConfigurationChangeAction WHERE ConfigurationProfileId = @Id", new { p.Id });
             Assert.Equal((4, 4), (Actions(target), Actions(second)));
 
+            new AssignTerminalsToTemplate().ExecuteOperation(new AssignTerminalsToTemplateReq { TemplateId = template.Id, AssignedTerminals = new List<int> { terminal.NodeId }, CurrentUserId = db.UserId });
+            Assert.Equal(new[] { terminal.NodeId }, TerminalAssignedTemplatesDBHelper.GetTemplateAssignedTerminals(template.Id).Select(a => a.TerminalNodeId));
             new AssignTerminalsToTemplate().ExecuteOperation(new AssignTerminalsToTemplateReq { TemplateId = template.Id, AssignedTerminals = new List<int>(), CurrentUserId = db.UserId });
             Assert.Empty(TerminalAssignedTemplatesDBHelper.GetTemplateAssignedTerminals(template.Id));
         }

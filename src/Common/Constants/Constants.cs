@@ -14,6 +14,7 @@ namespace Common.Constants
         public const string DeleteTerminalFirst = "Delete the terminal first";
         public const string ActiveTerminalFirst = "The terminal is active, it can't be deleted";
         public const string TemplateWithSameName = "A template with the same name already exists";
+        public const string TerminalTypeWithoutDefaultTemplate = "Please select a terminal type that has a default template";
         public const string TerminalIdAlreadyExist = "Terminal Id already exists";
         public const string TerminalDeployed = "Terminal Deployed";
         public const string ParameterAdd = "Parameter Add";

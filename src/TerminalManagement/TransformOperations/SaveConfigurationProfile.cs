@@ -75,7 +75,7 @@ namespace SOLRANEX.TerminalManagement
                      x.ParameterId == paramterID && x.RowId == rowID && x.ColoumnId == coloumnID).ToList();
                     if (lstC.Count() > 1)
                     {
-                        foreach (var x in lstC)
+                        foreach (var x in lstC.Skip(1))
                         {
                             ConfigurationProfileParamtersDBHelper.DeleteConfigurationProfileParamter(x);
                         }
@@ -195,7 +195,15 @@ namespace SOLRANEX.TerminalManagement
                                     ConfigurationProfileParamtersDBHelper.DeleteConfigurationProfileParamter(confParTo_Delete);
                                 }
                             }
-                            var confParam = ConfParams.First(p => p.ParameterId == paramID);
+                            var confParam = allConfigForThisParamSorted.FirstOrDefault();
+                            if (confParam == null)
+                            {
+                                confParam = new ConfigurationProfileParamter { ConfigurationProfileId = confParamId, ParameterId = paramID, ParamterValue = val };
+                                ConfigurationProfileParamtersDBHelper.SaveConfigurationProfileParamter(confParam);
+                                isChanged = true;
+                                AddedParamsChangeAction(confParam);
+                                continue;
+                            }
 
                             // Code for Audit Trail storage
                             var OldValue = confParam.ParamterValue;
@@ -361,6 +369,7 @@ namespace SOLRANEX.TerminalManagement
                 foreach (var item in AddedConfParams)
                 {
                     parameter = paramters.FirstOrDefault(p => p.RefrenceId == item.ParameterId);
+                    parameterLabel = string.Empty;
                     if (parameter != null)
                     {
                         parameterLabel = parameter.Label;
@@ -375,6 +384,7 @@ namespace SOLRANEX.TerminalManagement
                 foreach (var item in ChangedConfParams)
                 {
                     parameter = paramters.FirstOrDefault(p => p.RefrenceId == item.ParameterId);
+                    parameterLabel = string.Empty;
                     if (parameter != null)
                     {
                         parameterLabel = parameter.Label;
@@ -389,6 +399,7 @@ namespace SOLRANEX.TerminalManagement
                 foreach (var item in DeletedConfParams)
                 {
                     parameter = paramters.FirstOrDefault(p => p.RefrenceId == item.ParameterId);
+                    parameterLabel = string.Empty;
                     if (parameter != null)
                     {
                         parameterLabel = parameter.Label;

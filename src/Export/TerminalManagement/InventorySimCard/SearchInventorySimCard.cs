@@ -1,6 +1,8 @@
 using Common.Message.TerminalMessages.InventorySimCard;
 using Framework.Core;
+using Framework.Manager;
 using SOLRANEX.DBHelper;
+using SOLRANEX.Utilities;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
@@ -41,6 +43,10 @@ namespace SOLRANEX.TerminalManagement
             {
                 task.Wait();
             }
+            else
+            {
+                task.ContinueWith(t => LogManager.LogException(t.Exception), TaskContinuationOptions.OnlyOnFaulted);
+            }
             responseParameter.Success = Framework.Definitions.SuccessEnum.Success;
         }
         public override StringBuilder GetExportFile(T requestParameter, R responseParameter)
@@ -56,7 +62,7 @@ namespace SOLRANEX.TerminalManagement
                     foreach (var item in list)
                     {
                         sb.AppendLine(string.Format("{0},{1},{2},{3},{4},{5},{6}",
-                           item.Id, item.SerialNumber, item.PurchasedDate, item.StatusName, item.Operator, item.DeployDate, item.TerminalId));
+                           item.Id, item.SerialNumber.UnicodeSpecialCharacters(), item.PurchasedDate, item.StatusName, item.Operator.UnicodeSpecialCharacters(), item.DeployDate, item.TerminalId));
                     }
                 }
             }

@@ -83,9 +83,11 @@ namespace SOLRANEX.TerminalManagement
                                 TerminalTemplateDBHelper.SaveTerminalTemplate(requestParameter.Template);
                                 scope.Complete();
                             }
+                            return;
                         }
                     }
                 }
+                throw new SOLRANEXBusinessException(TerminalConstants.TerminalTypeWithoutDefaultTemplate);
             }
         }
     }
