@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 
 using Common.Constants;
+using Common.Exceptions;
 using Common.Message.TerminalMessages;
 using Framework.Core;
 using Framework.Manager;
@@ -54,6 +55,11 @@ namespace SOLRANEX.TerminalManagement
                     numberOfTries++;
                     
                 } while (numberOfTries <= 100);
+
+                if (responseParameter.Maxvalue <= 0)
+                {
+                    throw new SOLRANEXBusinessException("Can't Generate New TerminalId");
+                }
 
             }
             

@@ -118,6 +118,25 @@ namespace SOLRANEX.Tests
         }
 
         [Fact]
+        public void SaveBulkTerminal_ARowThatCannotBeComposedFailsAloneAndAFileWithoutValidRowsIsRefused()
+        {
+            var merchant = NewBank(704, "BULK-704");
+            long masterId = Upload(merchant, PosRow(merchant, "BULK-704"), WebRow(merchant, "web704"));
+            DBManager.Execute("UPDATE TerminalTemplate SET IsDeleted = true WHERE TemplateName = 'Smart 704'");
+
+            Save(masterId);
+
+            var rows = BulkTerminalDetailsDBHelper.GetBulkTerminalDetails(null, masterId);
+            Assert.Equal((22, 21), (rows[0].RecordStatus, rows[1].RecordStatus));
+            Assert.EndsWith("Errors: Couldn't find terminal template.", rows[0].InsertionMessage);
+            Assert.Equal((17, 5), (BulkTerminalMasterDBHelper.GetBulkTerminalMaster(masterId).Status.Value, BulkActionsDBHelper.GetBulkActions(null, null, masterId, null).StatusId));
+
+            var empty = Database.Insert(new BulkTerminalMaster { Status = 2, UserId = db.UserId, BankId = 704, TerminalCount = 1, CreateDate = DateTime.Now });
+            Assert.Equal("This file has no validated terminals to save", Save(empty.Id).Errors.Single());
+            Assert.Equal(2, BulkTerminalMasterDBHelper.GetBulkTerminalMaster(empty.Id).Status.Value);
+        }
+
+        [Fact]
         public void StopSaveBulkTerminal_StopsARunningSaveAtTheNextRow()
         {
             var merchant = NewBank(703);

@@ -128,6 +128,9 @@ namespace SOLRANEX.Tests
             Assert.Equal("The terminal is active, it can't be deleted", Save(new InventoryTerminal { Id = active.Id, SerialNumber = "SN-ACT", TerminalTypeId = 101, StatusId = 2, PurchasedDate = DateTime.Today }).Errors.Single());
             Assert.Equal("Delete the terminal first", Save(new InventoryTerminal { Id = deleted.Id, SerialNumber = "SN-DEL", TerminalTypeId = 101, StatusId = 3, PurchasedDate = DateTime.Today }).Errors.Single());
             Assert.Equal("Delete the terminal first", Save(new InventoryTerminal { Id = active.Id, SerialNumber = "SN-ACT", StatusId = 1, TerminalNodeId = 9, IsDeleted = true }).Errors.Single());
+            var deployDate = new DateTime(2026, 2, 1);
+            Save(new InventoryTerminal { Id = active.Id, SerialNumber = "SN-ACT", TerminalTypeId = 101, StatusId = 1, PurchasedDate = DateTime.Today, DeployDate = deployDate });
+            Assert.Equal(deployDate, InventoryTerminalDBHelper.GetInventoryTerminal(active.Id).DeployDate);
             Assert.Equal(active.Id, new FetchInventoryTerminal().ExecuteOperation(new FetchInventoryTerminalReq { TerminalNodeId = 9, CurrentUserId = db.UserId }).InventoryTerminal.Id);
         }
 

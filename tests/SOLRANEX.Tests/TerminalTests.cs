@@ -51,6 +51,7 @@ namespace SOLRANEX.Tests
             Assert.Equal(("Nile Bank", "POS-SN", "Cafe POS", "2.1", "Active"), (res.BankName, res.TerminalSerial, res.TerminalTemplateName, res.AppName, res.TerminalStatusName));
             Assert.Equal(("Cafe", "Zamalek", "41000009-QR", "pos@cafe.test"), (res.PrimaryMerchantName, res.MerchantBranchsName, res.DigiQRTerminalName, res.TerminalEmail));
             Assert.True(res.CanBeDeleted);
+            Assert.Equal(SuccessEnum.Success, Fetch(digital.NodeId).Success);
         }
 
         [Fact]

@@ -155,6 +155,7 @@ namespace SOLRANEX.TerminalManagement
                 serviceLogs.AppendLine($"--- Start ValidateFileContent - BulkTerminalMasterId {requestParameter.BulkTerminalMasterId}- Date {DateTime.Now}");
                 var BulkAction = BulkActionsDBHelper.GetBulkActions(null, null, requestParameter.BulkTerminalMasterId, null);
                 bool isPartialyValid = false;
+                bool isError = false;
                 int countValid = 0;
 
                 var threadCount = SysConfigurationManager.GetConfParameterValue(ConfParameterConstants.ThreadCountBulkTerminalValidation);
@@ -219,6 +220,7 @@ namespace SOLRANEX.TerminalManagement
                                     }
                                     catch (Exception ex)
                                     {
+                                        isError = true;
                                         bulkTerminalMaster = BulkTerminalMasterDBHelper.GetBulkTerminalMaster(requestParameter.BulkTerminalMasterId.Value);
                                         bulkTerminalMaster.Status = (int)BulkTerminalEnum.Error;
                                         bulkTerminalMaster.UpdateDate = DateTime.Now;
@@ -230,7 +232,7 @@ namespace SOLRANEX.TerminalManagement
                                         LogManager.LogException(ex, 0, null);
                                     }
 
-                                    if (q.Count == 0)
+                                    if (q.Count == 0 && !isError)
                                     {
                                         bulkTerminalMaster = BulkTerminalMasterDBHelper.GetBulkTerminalMaster(requestParameter.BulkTerminalMasterId.Value);
                                         if (bulkTerminalMaster == null)
@@ -366,7 +368,7 @@ namespace SOLRANEX.TerminalManagement
                     {
                         rowMessage.Append("Merchant is not allowed IsmVisa.");
                     }
-                    if (ismVisa && (!bankConfiguration.DigQR_IsmVisa && !bankConfiguration.DigQR_IsmVisa))
+                    if (ismVisa && (!bankConfiguration.IsDigQR && !bankConfiguration.DigQR_IsmVisa))
                     {
                         rowMessage.Append("Bank Configuration is not allowed mVisa.");
                     }

@@ -44,7 +44,7 @@ namespace SOLRANEX.TerminalManagement
         #region Validate
         public override void FillPipelineData(T requestParameter)
         {
-            serviceLogs.AppendLine(string.Format("--- Start FillPipelineData TerminalId:{0} - NodeId: {1} - Date {2}", requestParameter.Terminal.TerminalId, requestParameter.Terminal.NodeId, DateTime.Now));
+            serviceLogs.AppendLine(string.Format("--- Start FillPipelineData TerminalId:{0} - NodeId: {1} - Date {2}", requestParameter.Terminal?.TerminalId, requestParameter.Terminal?.NodeId, DateTime.Now));
             base.IsAllowAudit = true;
             base.PipelineMagicField = (requestParameter.Terminal != null && requestParameter.Terminal.NodeId > 0) ? requestParameter.Terminal.NodeId.ToString() : null;
             base.PipelineOperation = Common.Constants.PipelineOperations.EditTerminal;
@@ -65,15 +65,15 @@ namespace SOLRANEX.TerminalManagement
                     base.PipelineAction = Common.Constants.PipelineActions.Add;
                 }
             }
-            serviceLogs.AppendLine(string.Format("--- End FillPipelineData TerminalId:{0} - NodeId: {1} - Date {2}", requestParameter.Terminal.TerminalId, requestParameter.Terminal.NodeId, DateTime.Now));
+            serviceLogs.AppendLine(string.Format("--- End FillPipelineData TerminalId:{0} - NodeId: {1} - Date {2}", requestParameter.Terminal?.TerminalId, requestParameter.Terminal?.NodeId, DateTime.Now));
         }
 
         public override void FillCurrentDataForAudit(T request)
         {
-            serviceLogs.AppendLine(string.Format("--- Start FillCurrentDataForAudit TerminalId:{0} - NodeId: {1} - Date {2}", request.Terminal.TerminalId, request.Terminal.NodeId, DateTime.Now));
+            serviceLogs.AppendLine(string.Format("--- Start FillCurrentDataForAudit TerminalId:{0} - NodeId: {1} - Date {2}", request.Terminal?.TerminalId, request.Terminal?.NodeId, DateTime.Now));
             T terminalData = new T();
             Terminal terminal = null;
-            if (request.Terminal.NodeId > 0)
+            if (request.Terminal?.NodeId > 0)
             {
                 terminal = TerminalDBHelper.GetTerminal(request.Terminal.NodeId);
             }
@@ -99,12 +99,12 @@ namespace SOLRANEX.TerminalManagement
 
             }
             base.CurrentDataForAudit = terminalData;
-            serviceLogs.AppendLine(string.Format("--- End FillCurrentDataForAudit TerminalId:{0} - NodeId: {1} - Date {2}", request.Terminal.TerminalId, request.Terminal.NodeId, DateTime.Now));
+            serviceLogs.AppendLine(string.Format("--- End FillCurrentDataForAudit TerminalId:{0} - NodeId: {1} - Date {2}", request.Terminal?.TerminalId, request.Terminal?.NodeId, DateTime.Now));
         }
 
         protected override void ValidateRequest(T requestParameter)
         {
-            serviceLogs.AppendLine(string.Format("--- Start ValidateRequest TerminalId:{0} - NodeId: {1} - Date {2}", requestParameter.Terminal.TerminalId, requestParameter.Terminal.NodeId, DateTime.Now));
+            serviceLogs.AppendLine(string.Format("--- Start ValidateRequest TerminalId:{0} - NodeId: {1} - Date {2}", requestParameter.Terminal?.TerminalId, requestParameter.Terminal?.NodeId, DateTime.Now));
             if (requestParameter.Terminal == null)
             {
                 throw new SOLRANEXSystemException(MwServerConstants.InvalidRequest);
@@ -121,7 +121,7 @@ namespace SOLRANEX.TerminalManagement
                 throw new SOLRANEXBusinessException("Terminal ID is not valid");
             }
             serviceLogs.AppendLine(string.Format("--- Start FetchMerchantChannel TerminalId:{0} - NodeId: {1} - Date {2}", requestParameter.Terminal.TerminalId, requestParameter.Terminal.NodeId, DateTime.Now));
-            FetchMerchantChannel fetchMerchantChannel = new FetchMerchantChannel();
+            FetchMerchantChannel fetchMerchantChannel = new FetchMerchantChannel() { AllowAnonymous = true };
             merchantChannel = fetchMerchantChannel.ExecuteOperation(new FetchMerchantChannelReq()
             {
                 Merchant = PrimaryMerchant
@@ -339,6 +339,10 @@ namespace SOLRANEX.TerminalManagement
                         serviceLogs.AppendLine(string.Format("--- Start CreateTerminalUser TerminalId:{0} - NodeId: {1} - Date {2}", requestParameter.Terminal.TerminalId, requestParameter.Terminal.NodeId, DateTime.Now));
                         CreateTerminalUser(requestParameter, responseParameter);
                         serviceLogs.AppendLine(string.Format("--- End CreateTerminalUser TerminalId:{0} - NodeId: {1} - Date {2}", requestParameter.Terminal.TerminalId, requestParameter.Terminal.NodeId, DateTime.Now));
+                    }
+                    else
+                    {
+                        throw new SOLRANEXBusinessException(MwServerConstants.InvalidRequest);
                     }
                 }
                 responseParameter.PrimaryMerchantId = PrimaryMerchant.MerchantId;

@@ -32,7 +32,7 @@ namespace SOLRANEX.TerminalManagement
                 }
 
                 TerminalMerchantDetails merchant = responseParameter.TerminalMerchants.FirstOrDefault(m => m.IsPrimary);
-                if (!merchant.IsPayLink || responseParameter.Terminal.TerminalTypeId != ((int)TerminalTypes.QRInstallment))
+                if (merchant == null || !merchant.IsPayLink || responseParameter.Terminal.TerminalTypeId != ((int)TerminalTypes.QRInstallment))
                 {
                     responseParameter.CanBeDeleted = true;
                 }

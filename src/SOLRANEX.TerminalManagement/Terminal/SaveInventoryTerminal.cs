@@ -78,7 +78,7 @@ namespace SOLRANEX.TerminalManagement
                     {
                         throw new SOLRANEXBusinessException(TerminalConstants.DeleteTerminalFirst);
                     }
-                    if (inventoryTerminal.StatusId != (int)InventoryItemStatusType.Deployed)
+                    if (inventoryTerminal.StatusId == (int)InventoryItemStatusType.Deployed)
                         inventoryTerminal.TerminalNodeId = terminal.TerminalNodeId;
                     else
                         inventoryTerminal.DeployDate = null;

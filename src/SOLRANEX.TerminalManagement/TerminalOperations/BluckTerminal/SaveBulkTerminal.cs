@@ -67,12 +67,23 @@ namespace SOLRANEX.TerminalManagement
             {
                 BulkTerminalDetailsList = BulkTerminalDetailsDBHelper.GetBulkTerminalDetails(0, BulkTerminalMaster.Id);
             }
+            if (BulkTerminalDetailsList == null || !BulkTerminalDetailsList.Any(x => x.RecordStatus == (int)BulkTerminalDetailsRecordStatus.Validated))
+            {
+                throw new SOLRANEXSystemException("This file has no validated terminals to save");
+            }
             serviceLogs.AppendLine($"--- End ValidateRequest BulkTerminalMasterId:{requestParameter.BulkTerminalMasterId} - Date {DateTime.Now}");
         }
 
         protected override void Execute(T requestParameter, R responseParameter)
         {
             serviceLogs.AppendLine($"--- Start Execute BulkTerminalMasterId:{requestParameter.BulkTerminalMasterId} - Date {DateTime.Now}");
+
+            var ThreadCount = SysConfigurationManager.GetConfParameterValue(ConfParameterConstants.ThreadCountBulkTerminalSave);
+            int ThreadCountVal = 0;
+            if (!int.TryParse(ThreadCount, out ThreadCountVal) || ThreadCountVal < 1)
+            {
+                throw new SOLRANEXBusinessException("ThreadCountBulkTerminalSave configuration is not valid.");
+            }
 
             BulkTerminalMaster.Status = (int)BulkTerminalMasterStatus.Processing;
             BulkTerminalMaster.UpdateDate = DateTime.Now;
@@ -90,14 +101,6 @@ namespace SOLRANEX.TerminalManagement
                 var oldItem = CacheManager.Instance.BulkTerminalMasterList.FirstOrDefault(x => x.Id == BulkTerminalMaster.Id);
                 CacheManager.Instance.BulkTerminalMasterList.Remove(oldItem);
                 CacheManager.Instance.BulkTerminalMasterList.Add(BulkTerminalMaster);
-            }
-
-
-            var ThreadCount = SysConfigurationManager.GetConfParameterValue(ConfParameterConstants.ThreadCountBulkTerminalSave);
-            int ThreadCountVal = 0;
-            if (!int.TryParse(ThreadCount, out ThreadCountVal))
-            {
-                throw new SOLRANEXBusinessException("ThreadCountBulkTerminalSave configuration is not valid.");
             }
 
             serviceLogs.AppendLine($"--- Start Task SaveBulkTerminal BulkTerminalMasterId:{requestParameter.BulkTerminalMasterId} - Date {DateTime.Now}");
@@ -149,8 +152,18 @@ namespace SOLRANEX.TerminalManagement
 
 
                                 var terminalObj = JsonConvert.DeserializeObject<BulkTerminal>(item.TerminalObj);
-                                ComposeRequest(req, terminalObj, requestParameter, item.BulkTerminalMasterId);
-                                SaveTerminal(saveTerminal, req, item);
+                                try
+                                {
+                                    ComposeRequest(req, terminalObj, requestParameter, item.BulkTerminalMasterId);
+                                    SaveTerminal(saveTerminal, req, item);
+                                }
+                                catch (Exception e)
+                                {
+                                    item.InsertionMessage = "Error Ticket Id: " + LogManager.LogException(e) + " Errors: " + e.Message;
+                                    item.RecordStatus = (int)BulkTerminalDetailsRecordStatus.SavedFailed;
+                                    item.UpdateDate = DateTime.Now;
+                                    BulkTerminalDetailsDBHelper.SaveBulkTerminalDetails(item);
+                                }
 
                                 if (q.Count == 0 && holdCheckQ.Status != (int)BulkTerminalMasterStatus.Cancelled)
                                 {
@@ -241,9 +254,9 @@ namespace SOLRANEX.TerminalManagement
                 item.UpdateDate = DateTime.Now;
                 BulkTerminalDetailsDBHelper.SaveBulkTerminalDetails(item);
             }
-            catch (Exception)
+            catch (Exception e)
             {
-                item.InsertionMessage = "Can't connect to save Terminal service.";
+                item.InsertionMessage = "Error Ticket Id: " + LogManager.LogException(e) + " Errors: " + e.Message;
                 item.RecordStatus = (int)BulkTerminalDetailsRecordStatus.SavedFailed;
                 BulkTerminalDetailsDBHelper.SaveBulkTerminalDetails(item);
             }
@@ -264,7 +277,7 @@ namespace SOLRANEX.TerminalManagement
                 req.Email = item.UserEmail;
             }
 
-            if (!string.IsNullOrWhiteSpace(item.UserMobileNumber))
+            if (!string.IsNullOrWhiteSpace(item.UserFullName))
             {
                 req.FullName = item.UserFullName;
             }
