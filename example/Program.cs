@@ -60,7 +60,15 @@ namespace SOLRANEX.Example
             {
                 return name + " " + JsonConvert.SerializeObject(new { Error = "Bad JSON: " + ex.Message });
             }
-            object response = execute.Invoke(Activator.CreateInstance(type), new[] { request });
+            object response;
+            try
+            {
+                response = execute.Invoke(Activator.CreateInstance(type), new[] { request });
+            }
+            catch (Exception ex)
+            {
+                return name + " " + JsonConvert.SerializeObject(new { Error = (ex.InnerException ?? ex).Message });
+            }
             return name + " " + JsonConvert.SerializeObject(response);
         }
 

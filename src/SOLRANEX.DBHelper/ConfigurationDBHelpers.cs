@@ -271,11 +271,11 @@ namespace SOLRANEX.DBHelper
             return (int)DBManager.Save(audit);
         }
 
-        /// <summary>The first audit of the session, or null.</summary>
+        /// <summary>The first audit of the session (by that user, and by a user of that bank, when given), or null.</summary>
         public static AuditactionLog GetAuditActionsBySessionIdSelectOne(string sessionId, int userId = 0, long bankId = 0)
         {
-            return DBManager.First<AuditactionLog>("SELECT Id AS AuditId FROM Audit WHERE SessionId = @sessionId AND (@userId = 0 OR UserId = @userId) ORDER BY Id LIMIT 1",
-                new { sessionId, userId });
+            return DBManager.First<AuditactionLog>("SELECT Id AS AuditId FROM Audit WHERE SessionId = @sessionId AND (@userId = 0 OR UserId = @userId)" +
+                " AND (@bankId = 0 OR UserId IN (SELECT UserId FROM UserProfile WHERE BankId = @bankId)) ORDER BY Id LIMIT 1", new { sessionId, userId, bankId });
         }
     }
 

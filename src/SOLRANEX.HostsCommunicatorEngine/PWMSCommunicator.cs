@@ -13,7 +13,7 @@ namespace SOLRANEX.HostsCommunicatorEngine
 
         private readonly HttpClient client = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
 
-        /// <summary>Posts the request as JSON to the service named after it (RegisterMerchantReq: /RegisterMerchant) and reads the answer.</summary>
+        /// <summary>Posts the request as JSON to the service named after it (RegisterMerchantReq: /RegisterMerchant) and reads the answer; null when the server answers an error status.</summary>
         public TRes SendRequest<TRes>(object request)
         {
             string service = request.GetType().Name;
@@ -24,6 +24,10 @@ namespace SOLRANEX.HostsCommunicatorEngine
             string url = ResourceManager.Setting("SOLRANEX_PWMS_URL", "http://localhost:5081").TrimEnd('/') + "/" + service;
             var content = new StringContent(JsonConvert.SerializeObject(request), Encoding.UTF8, "application/json");
             HttpResponseMessage response = client.PostAsync(url, content).Result;
+            if (!response.IsSuccessStatusCode)
+            {
+                return default(TRes);
+            }
             return JsonConvert.DeserializeObject<TRes>(response.Content.ReadAsStringAsync().Result);
         }
     }

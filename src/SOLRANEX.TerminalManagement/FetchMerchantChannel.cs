@@ -9,11 +9,6 @@ namespace SOLRANEX.TerminalManagement
     /// <summary>The channel data of a merchant: its row, its wallet (Meeza Digital) and mVisa accounts.</summary>
     public class FetchMerchantChannel : TransformOperationBase<FetchMerchantChannelReq, FetchMerchantChannelRes>
     {
-        public FetchMerchantChannel()
-        {
-            AllowAnonymous = true;
-        }
-
         protected override void Execute(FetchMerchantChannelReq requestParameter, FetchMerchantChannelRes responseParameter)
         {
             Merchant merchant = MerchantDBHelper.GetMerchant(requestParameter.Merchant.MerchantRefId) ?? requestParameter.Merchant;

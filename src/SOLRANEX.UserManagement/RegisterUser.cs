@@ -1,6 +1,5 @@
 using System;
 using System.Security.Cryptography;
-using System.Text;
 using Common.DbPropertyLayer;
 using Common.Exceptions;
 using Common.Message.UserMessages;
@@ -10,7 +9,7 @@ using SOLRANEX.DBHelper;
 
 namespace SOLRANEX.UserManagement
 {
-    /// <summary>Stores a user profile with a hashed password; a user name that is taken is refused.</summary>
+    /// <summary>Stores a user profile with a salted PBKDF2 hash of the password (salt:hash, hex); a user name that is taken is refused.</summary>
     public class RegisterUser : TransformOperationBase<RegisterUserReq, RegisterUserRes>
     {
         protected override void ValidateRequest(RegisterUserReq requestParameter)
@@ -23,10 +22,11 @@ namespace SOLRANEX.UserManagement
 
         protected override void Execute(RegisterUserReq requestParameter, RegisterUserRes responseParameter)
         {
+            byte[] salt = RandomNumberGenerator.GetBytes(16);
             UserProfileDBHelper.SaveUserProfile(new UserProfile
             {
                 UserName = requestParameter.UserName,
-                PasswordHash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(requestParameter.Password))),
+                PasswordHash = Convert.ToHexString(salt) + ":" + Convert.ToHexString(Rfc2898DeriveBytes.Pbkdf2(requestParameter.Password, salt, 100000, HashAlgorithmName.SHA256, 32)),
                 FullName = requestParameter.FullName,
                 Email = requestParameter.Email,
                 Phone = requestParameter.Phone,

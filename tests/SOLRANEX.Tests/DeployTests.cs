@@ -2,6 +2,8 @@ using System;
 using System.Linq;
 using System.Threading;
 using Common.DbPropertyLayer;
+using Common.Message.MerchantMessages;
+using Common.Message.UserMessages;
 using Common.Message.TerminalMessages;
 using Framework.Definitions;
 using PwmsStub;
@@ -93,12 +95,19 @@ namespace SOLRANEX.Tests
             Assert.Equal((res.NodeId, 1, "DEP-501"), (deployed.TerminalNodeId.Value, deployed.StatusId, res.SerialNumber));
             Assert.Equal("Terminal Deployed", InventoryTerminalHistoryDBHelper.GetAllInventoryTerminal_Histories(inventory.Id).Single().Action);
             Assert.Equal(res.NodeId, UserProfileDBHelper.GetUserProfileByUserName(res.TerminalUserName).TerminalNodeId);
+            string Hash(string userName)
+            {
+                new SOLRANEX.UserManagement.RegisterUser { AllowAnonymous = true }.ExecuteOperation(new RegisterUserReq { UserName = userName, Password = "same password" });
+                return UserProfileDBHelper.GetUserProfileByUserName(userName).PasswordHash;
+            }
+            Assert.NotEqual(Hash("salted-1"), Hash("salted-2"));
             Assert.Contains("EditTerminal", DBManager.First<string>("SELECT Data FROM Audit WHERE SessionId = 'deploy-101'"));
             for (int i = 0; i < 50 && DBManager.First<int>("SELECT count(*) FROM TerminalActivationAudit WHERE NodeId = @NodeId", res) == 0; i++)
             {
                 Thread.Sleep(100);
             }
             Assert.Equal(1, DBManager.First<int>("SELECT count(*) FROM TerminalActivationAudit WHERE NodeId = @NodeId AND IsActive", res));
+            Assert.Equal("Unauthorized", new FetchMerchantChannel().ExecuteOperation(new FetchMerchantChannelReq { Merchant = merchant }).Errors.Single());
             Assert.Equal("DEP-501", new FetchTerminal().ExecuteOperation(new FetchTerminalReq { NodeId = res.NodeId, IncludeAllowedMerchants = true, CurrentUserId = db.UserId }).TerminalSerial);
         }
 
