@@ -15,6 +15,10 @@ using System.Text;
 
 namespace SOLRANEX.TerminalManagement
 {
+    public class AssignTerminalsToTemplate : AssignTerminalsToTemplate<AssignTerminalsToTemplateReq, AssignTerminalsToTemplateRes>
+    {
+    }
+
     public class AssignTerminalsToTemplate<T, R> : TransformOperationBase<T, R>
         where T : AssignTerminalsToTemplateReq, new()
         where R : AssignTerminalsToTemplateRes, new()

@@ -11,6 +11,10 @@ using System.Linq;
 
 namespace SOLRANEX.TerminalManagement
 {
+    public class BuildConfigurationProfile : BuildConfigurationProfile<BuildConfigurationProfileReq, BuildConfigurationProfileRes>
+    {
+    }
+
     public class BuildConfigurationProfile<T, R> : TransformOperationBase<T, R> where T : BuildConfigurationProfileReq, new() where R : BuildConfigurationProfileRes, new()
     {
         protected override void ValidateRequest(T requestParameter)

@@ -3,9 +3,14 @@ using System.Linq;
 using Common.Message.TerminalMessages;
 using Framework.Core;
 using SOLRANEX.DBHelper;
+using Framework.Definitions;
 
 namespace SOLRANEX.TerminalManagement
 {
+    public class SearchBulkTerminalMaster : SearchBulkTerminalMaster<SearchBulkTerminalMasterReq, SearchBulkTerminalMasterRes>
+    {
+    }
+
     public class SearchBulkTerminalMaster<T, R> : TransformOperationBase<T, R>
         where T : SearchBulkTerminalMasterReq, new()
         where R : SearchBulkTerminalMasterRes, new()

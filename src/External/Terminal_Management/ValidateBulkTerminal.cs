@@ -22,6 +22,8 @@ using SOLRANEX.Utilities;
 
 namespace SOLRANEX.TerminalManagement
 {
+    public class ValidateBulkTerminal : ValidateBulkTerminal<ValidateBulkTerminalReq, ValidateBulkTerminalRes> { }
+
     public class ValidateBulkTerminal<T, R> : TransformOperationBase<T, R>
         where T : ValidateBulkTerminalReq, new()
         where R : ValidateBulkTerminalRes, new()

@@ -22,9 +22,14 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using ResourceManager = Common.Constants.Resources.SOLRANEX_App_GlobalResources;
+using Framework.Definitions;
 
 namespace SOLRANEX.TerminalManagement
 {
+    public class DeployTerminal : DeployTerminal<DeployTerminalReq, DeployTerminalRes>
+    {
+    }
+
     public class DeployTerminal<T, R> : Framework.Core.TransformOperationBase<T, R>
        where T : Common.Message.TerminalMessages.DeployTerminalReq, new()
        where R : Common.Message.TerminalMessages.DeployTerminalRes, new()

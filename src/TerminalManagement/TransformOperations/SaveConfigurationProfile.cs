@@ -14,9 +14,14 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Transactions;
+using Framework.Definitions;
 
 namespace SOLRANEX.TerminalManagement
 {
+    public class SaveConfigurationProfile : SaveConfigurationProfile<SaveConfigurationProfileReq, SaveConfigurationProfileRes>
+    {
+   }
+
     public class SaveConfigurationProfile<T, R> : TransformOperationBase<T, R> where T : SaveConfigurationProfileReq, new() where R : SaveConfigurationProfileRes, new()
     {
         bool isTerminal = false;

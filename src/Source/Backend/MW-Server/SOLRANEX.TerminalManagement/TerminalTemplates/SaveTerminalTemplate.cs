@@ -6,9 +6,14 @@ using Framework.Core;
 using SOLRANEX.DBHelper;
 using System.Linq;
 using System.Transactions;
+using Framework.Definitions;
+using Framework.Manager;
 
 namespace SOLRANEX.TerminalManagement
 {
+    public class SaveTerminalTemplate : SaveTerminalTemplate<SaveTerminalTemplateReq, SaveTerminalTemplateRes>
+    { }
+
     public class SaveTerminalTemplate<T, R> : TransformOperationBase<T, R>
             where T : SaveTerminalTemplateReq, new()
         where R : SaveTerminalTemplateRes, new()

@@ -4,9 +4,16 @@ using Framework.Core;
 using Framework.Definitions;
 using SOLRANEX.DBHelper;
 using System.Linq;
+using Common.Constants;
+using Common.Exceptions;
+using Newtonsoft.Json;
 
 namespace SOLRANEX.TerminalManagement
 {
+    public class SearchInventoryPaperRollHistory : SearchInventoryPaperRollHistory<SearchInventoryPaperRollHistoryReq, SearchInventoryPaperRollHistoryRes>
+    {
+    }
+
     public class SearchInventoryPaperRollHistory<T, R> : TransformOperationBase<T, R>
        where T : SearchInventoryPaperRollHistoryReq, new()
        where R : SearchInventoryPaperRollHistoryRes, new()
