@@ -57,7 +57,7 @@ namespace SOLRANEX.TerminalManagement
                 {
                     responseParameter.TerminalEmail = responseParameter.Terminal.TerminalEmail;
                 }
-                if (responseParameter.Terminal.TerminalTypeId == 101 || responseParameter.Terminal.TerminalTypeId == 102)
+                if (responseParameter.Terminal.TerminalTypeId == (int)TerminalTypes.POS || responseParameter.Terminal.TerminalTypeId == (int)TerminalTypes.ATM)
                 {
                     var inventoryTerminal = InventoryTerminalDBHelper.GetInventoryTerminalByNodeId(responseParameter.Terminal.NodeId);
                     if (inventoryTerminal != null)
@@ -70,7 +70,7 @@ namespace SOLRANEX.TerminalManagement
                         responseParameter.TerminalTemplateName = terminalTemplate.TemplateName;
                     }
                 }
-                else if (responseParameter.Terminal.TerminalTypeId == 104)
+                else if (responseParameter.Terminal.TerminalTypeId == (int)TerminalTypes.WEB)
                 {
                     if (responseParameter.Terminal.WalletAccountId.HasValue)
                     {

@@ -55,7 +55,7 @@ namespace SOLRANEX.TerminalManagement
                 throw new SOLRANEXSystemException("Bulk Terminal Master File not Found");
             }
 
-            if (BulkTerminalMaster != null && BulkTerminalMaster.Status != 8 && BulkTerminalMaster.Status != 2)
+            if (BulkTerminalMaster != null && BulkTerminalMaster.Status != (int)BulkTerminalMasterStatus.InvalidPartialySaved && BulkTerminalMaster.Status != (int)BulkTerminalMasterStatus.Valid)
             {
                 if (BulkTerminalMaster.Status != null)
                 {
@@ -323,7 +323,7 @@ namespace SOLRANEX.TerminalManagement
             req.Terminal.Name = item.TerminalName;
             req.Terminal.Status = 0;
             req.Terminal.mVisaAccountId = 0;
-            req.Terminal.TerminalTypeId = item.TerminalType == "1" ? 103 : (item.TerminalType == "2" ? 104 : (item.TerminalType == "3" ? 102 : 101));
+            req.Terminal.TerminalTypeId = item.TerminalType == "1" ? (int)TerminalTypes.VPOS : (item.TerminalType == "2" ? (int)TerminalTypes.WEB : (item.TerminalType == "3" ? (int)InventoryTerminalTypes.mPOS : (int)InventoryTerminalTypes.smartPOS));
             if (!string.IsNullOrWhiteSpace(item.BranchCode))
             {
                 var merchantBranch = MerchantBranchDBHelper.GetMerchantBranchByCodeOrName(long.Parse(merchant.MerchantRefId.ToString()), item.BranchCode, null);

@@ -70,11 +70,11 @@ namespace SOLRANEX.TerminalManagement
                 var terminal = InventoryTerminalDBHelper.GetInventoryTerminal(inventoryTerminal.Id);
                 if (inventoryTerminal != null && terminal != null)
                 {
-                    if (terminal.StatusId == 1 && inventoryTerminal.StatusId == (int)InventoryItemStatusType.Deleted)
+                    if (terminal.StatusId == (int)InventoryItemStatusType.Deployed && inventoryTerminal.StatusId == (int)InventoryItemStatusType.Deleted)
                     {
                         throw new SOLRANEXBusinessException(TerminalConstants.ActiveTerminalFirst);
                     }
-                    if (terminal.StatusId == 2 && inventoryTerminal.StatusId != (int)InventoryItemStatusType.Deleted)
+                    if (terminal.StatusId == (int)InventoryItemStatusType.Deleted && inventoryTerminal.StatusId != (int)InventoryItemStatusType.Deleted)
                     {
                         throw new SOLRANEXBusinessException(TerminalConstants.DeleteTerminalFirst);
                     }

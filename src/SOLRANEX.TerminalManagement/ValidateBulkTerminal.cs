@@ -123,7 +123,7 @@ namespace SOLRANEX.TerminalManagement
             {
                 BulkTerminalMaster BulkTerminalMaster = new BulkTerminalMaster
                 {
-                    Status = 11,
+                    Status = (int)BulkTerminalMasterStatus.Uploaded,
                     FileName = requestParameter.FileName,
                     FilePath = requestParameter.FilePath,
                     UserId = requestParameter.CurrentUserId ?? 0,
