@@ -346,9 +346,7 @@ namespace SOLRANEX.TerminalManagement
                 UserId = UserId
             };
 
-            int key = AuditsDBHelper.SaveAudit(audit);
-
-            return key;
+            return AuditsDBHelper.SaveAudit(audit);
         }
 
         private void AddedParamsChangeAction(ConfigurationProfileParamter confParam, string paramLabel, string terminalId)

@@ -25,7 +25,7 @@ namespace SOLRANEX.TerminalManagement
 
         protected override void Execute(T requestParameter, R responseParameter)
         {
-            ConfigurationProfile configurationProfile = ConfigurationProfilesDBHelper.GetConfigurationProfile(Convert.ToInt64(requestParameter.ConfigProfileId));
+            ConfigurationProfile configurationProfile = ConfigurationProfilesDBHelper.GetConfigurationProfile(requestParameter.ConfigProfileId);
 
             responseParameter.TabParameterList = new List<ConfTabModel>();
             responseParameter.ConfigurationProfileId = configurationProfile.Id;

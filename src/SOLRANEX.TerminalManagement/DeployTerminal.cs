@@ -11,7 +11,6 @@ using Common.Message.UserMessages;
 using Framework.Core;
 using Framework.Manager;
 using Hangfire;
-using Newtonsoft.Json;
 using SOLRANEX.DBHelper;
 using SOLRANEX.HostsCommunicatorEngine;
 using SOLRANEX.Security;
@@ -277,7 +276,6 @@ namespace SOLRANEX.TerminalManagement
             try
             {
                 serviceLogs.AppendLine(string.Format("--- Start Execute TerminalId:{0} - NodeId: {1} - Date {2}", requestParameter.Terminal.TerminalId, requestParameter.Terminal.NodeId, DateTime.Now));
-                var strJson = JsonConvert.SerializeObject(requestParameter);
 
                 merchantsBranch = new Dictionary<string, long>();
                 if (!IsBackgroundTask)
@@ -643,7 +641,7 @@ namespace SOLRANEX.TerminalManagement
                 var childMerchantId = Convert.ToInt32(childMerchant);
                 var terminalMerchant = new TerminalMerchant();
                 terminalMerchant.MerchantRefId = childMerchantId;
-                terminalMerchant.NodeId = (int)terminalObj.NodeId;
+                terminalMerchant.NodeId = terminalObj.NodeId;
 
                 if (!IsBackgroundTask)
                 {

@@ -211,7 +211,7 @@ namespace SOLRANEX.TerminalManagement
                                 bulkActions.StatusId = (int)BulkActionsStatusEnum.TerminalsUploadFailed;
                                 bulkActions.UpdatedDate = DateTime.Now;
                                 BulkActionsDBHelper.SaveBulkActions(bulkActions);
-                                var errorTicketId = LogManager.LogException(e);
+                                LogManager.LogException(e);
                             }
                         }
                     }
@@ -326,7 +326,7 @@ namespace SOLRANEX.TerminalManagement
             req.Terminal.TerminalTypeId = item.TerminalType == "1" ? (int)TerminalTypes.VPOS : (item.TerminalType == "2" ? (int)TerminalTypes.WEB : (item.TerminalType == "3" ? (int)InventoryTerminalTypes.mPOS : (int)InventoryTerminalTypes.smartPOS));
             if (!string.IsNullOrWhiteSpace(item.BranchCode))
             {
-                var merchantBranch = MerchantBranchDBHelper.GetMerchantBranchByCodeOrName(long.Parse(merchant.MerchantRefId.ToString()), item.BranchCode, null);
+                var merchantBranch = MerchantBranchDBHelper.GetMerchantBranchByCodeOrName(merchant.MerchantRefId, item.BranchCode, null);
                 req.MerchantsBranch = new string[] { merchantBranch.Id.ToString() };
             }
 

@@ -440,8 +440,7 @@ namespace SOLRANEX.TerminalManagement
                 UserId = UserId
             };
 
-            var newAuditId = AuditsDBHelper.SaveAudit(newAudit);
-            return newAuditId;
+            return AuditsDBHelper.SaveAudit(newAudit);
         }
 
         private string FormatActionValue(string oldValue, string newValue, string parameterLabel, string name, bool isTerminal)

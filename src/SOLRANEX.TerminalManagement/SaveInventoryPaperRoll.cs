@@ -50,7 +50,7 @@ namespace SOLRANEX.TerminalManagement
                 Reason = reason,
                 ActionDate = DateTime.Now,
                 TrxType= trxType,
-                UserId=(int)requestParameter.UserId
+                UserId=requestParameter.UserId
             };
             InventoryItems_PaperRollHistoryDBHelper.SaveInventoryItems_PaperRollHistory(inventHistory);
             responseParameter.Success = SuccessEnum.Success;

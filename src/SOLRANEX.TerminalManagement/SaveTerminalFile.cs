@@ -251,8 +251,7 @@ namespace SOLRANEX.TerminalManagement
                 Data = string.Empty,
                 UserId = UserId
             };
-            var auditId = AuditsDBHelper.SaveAudit(audit);
-            return auditId;
+            return AuditsDBHelper.SaveAudit(audit);
         }
 
         private string FormatActionValue(string oldValue, string newValue, string parameterLabel, string name, bool isTerminal)

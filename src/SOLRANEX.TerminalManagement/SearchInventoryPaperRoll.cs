@@ -76,10 +76,8 @@ namespace SOLRANEX.TerminalManagement
             {
                 if (inventPaperRolls.ToList().Count > 0)
                 {
-                    int index = 0;
                     foreach (var item in inventPaperRolls)
                     {
-                        index++;
                         sb.AppendLine(string.Format("{0},{1},{2},{3}", item.Id, item.Location.UnicodeSpecialCharacters(),item.Bank,item.Qty));
                     }
                 }

@@ -18,10 +18,9 @@ namespace SOLRANEX.TerminalManagement
 
         protected override void Execute(T requestParameter, R responseParameter)
         {
-            Task task = null;
-            task = Task.Run(() =>
+            Task task = Task.Run(() =>
             {
-                responseParameter.InventoryTerminals = SOLRANEX.DBHelper.InventoryTerminalDBHelper.SearchInventoryTerminal(requestParameter as SearchInventoryTerminalReq);
+                responseParameter.InventoryTerminals = SOLRANEX.DBHelper.InventoryTerminalDBHelper.SearchInventoryTerminal(requestParameter);
                 if (responseParameter.InventoryTerminals != null && responseParameter.InventoryTerminals.Count > 0)
                 {
                     Common.DbPropertyLayer.SearchInventoryTerminal terminal = responseParameter.InventoryTerminals.First();
@@ -61,10 +60,8 @@ namespace SOLRANEX.TerminalManagement
             {
                 if (studentsExport.ToList().Count > 0)
                 {
-                    int count = 0;
                     foreach (var item in studentsExport)
                     {
-                        count++;
                         success.AppendLine($"{item.Id},{item.Serial_Number},{item.Purchased_Date},{item.Status},{item.Terminal_Type},{item.Deploy_Date}");
                     }
                 }

@@ -192,7 +192,6 @@ namespace SOLRANEX.TerminalManagement
                                 {
                                     try
                                     {
-                                        string a = string.Empty;
                                         StringBuilder rowsData = new StringBuilder();
                                         bool isCard = false;
                                         bool ismVisa = false;
@@ -216,7 +215,6 @@ namespace SOLRANEX.TerminalManagement
 
                                         BulkTerminalDetailsDBHelper.SaveBulkTerminalDetails(bulkTerminalDetail);
                                         rowsData = new StringBuilder();
-                                        a = string.Empty;
 
                                         #endregion
                                     }
