@@ -131,8 +131,8 @@ namespace SOLRANEX.TerminalManagement
                         {
                             try
                             {
-                                var holdCheckQ = CacheManager.Instance.BulkTerminalMasterList.FirstOrDefault(x => x.Id == BulkTerminalMaster.Id);
-                                if (holdCheckQ == null || holdCheckQ.Status != (int)BulkTerminalMasterStatus.Processing)
+                                var cachedBulkTerminalMaster = CacheManager.Instance.BulkTerminalMasterList.FirstOrDefault(x => x.Id == BulkTerminalMaster.Id);
+                                if (cachedBulkTerminalMaster == null || cachedBulkTerminalMaster.Status != (int)BulkTerminalMasterStatus.Processing)
                                 {
                                     break;
                                 }
@@ -165,7 +165,7 @@ namespace SOLRANEX.TerminalManagement
                                     BulkTerminalDetailsDBHelper.SaveBulkTerminalDetails(item);
                                 }
 
-                                if (q.Count == 0 && holdCheckQ.Status != (int)BulkTerminalMasterStatus.Cancelled)
+                                if (q.Count == 0 && cachedBulkTerminalMaster.Status != (int)BulkTerminalMasterStatus.Cancelled)
                                 {
                                     int statusId;
                                     var listBulkTerminalDetails = BulkTerminalDetailsDBHelper.GetBulkTerminalDetails(0, BulkTerminalMaster.Id);
@@ -358,10 +358,10 @@ namespace SOLRANEX.TerminalManagement
                     throw new SOLRANEXBusinessException("Couldn't find terminal template.");
                 }
 
-                var templateName = TerminalTemplateDBHelper.CheckTerminalTemplateName(0, item.TemplateName);
-                if (templateName != null)
+                var template = TerminalTemplateDBHelper.CheckTerminalTemplateName(0, item.TemplateName);
+                if (template != null)
                 {
-                    req.Terminal.TerminalTemplateId = templateName.Id;
+                    req.Terminal.TerminalTemplateId = template.Id;
                 }
                 else
                 {

@@ -45,7 +45,7 @@ namespace SOLRANEX.TerminalManagement
             DeletedConfParams = new List<AuditConfigurationChangeAction>();
             var formData = JsonConvert.DeserializeObject<Dictionary<string, object>>(requestParameter.FormData);
             bool isChanged = false;
-            int confParamId = int.Parse(formData[TerminalConstants.ConfigurationProfileId].ToString());
+            int configurationProfileId = int.Parse(formData[TerminalConstants.ConfigurationProfileId].ToString());
             int terminalNodeId = int.Parse(formData[TerminalConstants.TerminalId].ToString());
             Terminal terminal = null;
             #region Getting Name
@@ -58,14 +58,14 @@ namespace SOLRANEX.TerminalManagement
             }
             else
             {
-                TerminalTemplate termpTemplate = TerminalTemplateDBHelper.GetTerminalTemplateByCFP(confParamId);
-                if(termpTemplate != null)
-                    workingItemName = termpTemplate.TemplateName;
+                TerminalTemplate template = TerminalTemplateDBHelper.GetTerminalTemplateByCFP(configurationProfileId);
+                if(template != null)
+                    workingItemName = template.TemplateName;
             }
             #endregion
             List<string> terminalFileList = JsonConvert.DeserializeObject<List<string>>(formData[TerminalConstants.TerminalFileList].ToString());
-            List<ConfigurationProfileParamter> ConfParams = ConfigurationProfileParamtersDBHelper.GetAllConfigurationProfileParamters(confParamId);
-            paramters = SOLRANEX.DBHelper.ParametersDBHelper.GetAllParameters(confParamId).Distinct().ToList();
+            List<ConfigurationProfileParamter> ConfParams = ConfigurationProfileParamtersDBHelper.GetAllConfigurationProfileParamters(configurationProfileId);
+            paramters = SOLRANEX.DBHelper.ParametersDBHelper.GetAllParameters(configurationProfileId).Distinct().ToList();
             using (var scope = new TransactionScope())
             {
                 #region Comboboxes and Textboxes
@@ -76,11 +76,11 @@ namespace SOLRANEX.TerminalManagement
                     int paramterID = int.Parse(idParts[0]);
                     int rowID = int.Parse(idParts[1]);
                     int coloumnID = int.Parse(idParts[2]);
-                    var lstC = ConfParams.Where(x =>
+                    var cellParams = ConfParams.Where(x =>
                      x.ParameterId == paramterID && x.RowId == rowID && x.ColoumnId == coloumnID).ToList();
-                    if (lstC.Count() > 1)
+                    if (cellParams.Count() > 1)
                     {
-                        foreach (var x in lstC.Skip(1))
+                        foreach (var x in cellParams.Skip(1))
                         {
                             ConfigurationProfileParamtersDBHelper.DeleteConfigurationProfileParamter(x);
                         }
@@ -108,7 +108,7 @@ namespace SOLRANEX.TerminalManagement
                     {
                         if (!string.IsNullOrEmpty(formData[id].ToString()))
                         {
-                            var newConfParam = new ConfigurationProfileParamter { RowId = rowID, ColoumnId = coloumnID, ParameterId = paramterID, ParamterValue = formData[id].ToString(), ConfigurationProfileId = confParamId };
+                            var newConfParam = new ConfigurationProfileParamter { RowId = rowID, ColoumnId = coloumnID, ParameterId = paramterID, ParamterValue = formData[id].ToString(), ConfigurationProfileId = configurationProfileId };
                             ConfigurationProfileParamtersDBHelper.SaveConfigurationProfileParamter(newConfParam);
                             isChanged = true;
 
@@ -119,21 +119,21 @@ namespace SOLRANEX.TerminalManagement
                 #endregion
                 #region For Comboboxes with files
                 var AllFileParams = ConfParams.Where(x => paramters.Any(p => x.ParameterId == p.RefrenceId && p.Type == TerminalConstants.File)).ToList();
-                foreach (var currentF in AllFileParams)
+                foreach (var fileParam in AllFileParams)
                 {
-                    var F_check = terminalFileList.Where(x => x == currentF.ParamterValue).FirstOrDefault();
-                    if (F_check == null)
+                    var listedFile = terminalFileList.Where(x => x == fileParam.ParamterValue).FirstOrDefault();
+                    if (listedFile == null)
                     {
-                        int t;
+                        int fileId;
                         TerminalFile deletedFile = null;
-                        if (int.TryParse(currentF.ParamterValue, out t))
+                        if (int.TryParse(fileParam.ParamterValue, out fileId))
                         {
-                            deletedFile = TerminalFilesDBHelper.GetTerminalFile(t);
+                            deletedFile = TerminalFilesDBHelper.GetTerminalFile(fileId);
                         }
-                        ConfigurationProfileParamtersDBHelper.DeleteConfigurationProfileParamter(currentF);
+                        ConfigurationProfileParamtersDBHelper.DeleteConfigurationProfileParamter(fileParam);
                         isChanged = true;
 
-                        DeletedFileChangeAction(currentF, deletedFile);
+                        DeletedFileChangeAction(fileParam, deletedFile);
                     }
                 }
                 #endregion
@@ -171,7 +171,7 @@ namespace SOLRANEX.TerminalManagement
                             {
                                 var confParam = new ConfigurationProfileParamter
                                 {
-                                    ConfigurationProfileId = confParamId,
+                                    ConfigurationProfileId = configurationProfileId,
                                     ParameterId = paramID,
                                     ParamterValue = value.ToString()
                                 };
@@ -203,7 +203,7 @@ namespace SOLRANEX.TerminalManagement
                             var confParam = allConfigForThisParamSorted.FirstOrDefault();
                             if (confParam == null)
                             {
-                                confParam = new ConfigurationProfileParamter { ConfigurationProfileId = confParamId, ParameterId = paramID, ParamterValue = val };
+                                confParam = new ConfigurationProfileParamter { ConfigurationProfileId = configurationProfileId, ParameterId = paramID, ParamterValue = val };
                                 ConfigurationProfileParamtersDBHelper.SaveConfigurationProfileParamter(confParam);
                                 isChanged = true;
                                 AddedParamsChangeAction(confParam);
@@ -254,7 +254,7 @@ namespace SOLRANEX.TerminalManagement
                 }
                 if (isChanged)
                 {
-                    UpdateConfigrationVersion(confParamId, requestParameter);
+                    UpdateConfigrationVersion(configurationProfileId, requestParameter);
                     if (isTerminal)
                     {
                         UpdateTerminalConfigurationUpdates(terminalNodeId);
@@ -275,21 +275,21 @@ namespace SOLRANEX.TerminalManagement
                     }
                 }
 
-                string stringBuilder = ConfigurationProfilesDBHelper.ExportConfigurationXML(confParamId, workingItemName, terminalMerchantID);
-                if (!String.IsNullOrWhiteSpace(stringBuilder))
+                string configurationXml = ConfigurationProfilesDBHelper.ExportConfigurationXML(configurationProfileId, workingItemName, terminalMerchantID);
+                if (!String.IsNullOrWhiteSpace(configurationXml))
                 {
-                    var hash = DataUtility.GetHashFromFile(Encoding.ASCII.GetBytes(stringBuilder));
-                    var compressedConfigFileContent = DataUtility.Compressdata(Encoding.ASCII.GetBytes(stringBuilder));
+                    var hash = DataUtility.GetHashFromFile(Encoding.ASCII.GetBytes(configurationXml));
+                    var compressedConfigFileContent = DataUtility.Compressdata(Encoding.ASCII.GetBytes(configurationXml));
                     var compressedmd5 = DataUtility.GetHashFromFile(compressedConfigFileContent);
 
-                    var SelectedConfigurationProfile = ConfigurationProfilesDBHelper.GetConfigurationProfile(confParamId);
+                    var SelectedConfigurationProfile = ConfigurationProfilesDBHelper.GetConfigurationProfile(configurationProfileId);
                     if (SelectedConfigurationProfile != null)
                     {
                         SelectedConfigurationProfile.VersionMd5 = hash;
                         SelectedConfigurationProfile.CompressedVersionMd5 = compressedmd5;
                         ConfigurationProfilesDBHelper.SaveConfigurationProfile(SelectedConfigurationProfile);
                     }
-                    responseParameter.ConfigurationContent = stringBuilder;
+                    responseParameter.ConfigurationContent = configurationXml;
 
                     var inventoryTerminal = InventoryTerminalDBHelper.GetInventoryTerminalByNodeId(terminalNodeId);
                     if (inventoryTerminal != null)

@@ -47,7 +47,7 @@ namespace SOLRANEX.TerminalManagement
         {
             this.ChangedConfParams = new List<AuditConfigurationChangeAction>();
 
-            var pid = requestParameter.ConfigurationProfileId;
+            var configurationProfileId = requestParameter.ConfigurationProfileId;
             var terminalNodeId = requestParameter.NodeId;
 
             if (terminalNodeId > 0)
@@ -68,8 +68,8 @@ namespace SOLRANEX.TerminalManagement
                 }
             }
 
-            var prms = ParametersDBHelper.GetAllParameters();
-            var parameter = prms.FirstOrDefault(p => p.Type == TerminalConstants.File);
+            var parameters = ParametersDBHelper.GetAllParameters();
+            var parameter = parameters.FirstOrDefault(p => p.Type == TerminalConstants.File);
 
             var isConfChanged = false;
 
@@ -100,7 +100,7 @@ namespace SOLRANEX.TerminalManagement
                         if (isFileChanged)
                         {
                             TerminalFilesDBHelper.SaveTerminalFile(terminalFile);
-                            FileChangeAction(pid, parameter.RefrenceId, terminalFile);
+                            FileChangeAction(configurationProfileId, parameter.RefrenceId, terminalFile);
                             isConfChanged = true;
                         }
                     }
@@ -117,7 +117,7 @@ namespace SOLRANEX.TerminalManagement
                         {
                             ParamterValue = fileID.ToString(),
                             ParameterId = parameter.RefrenceId,
-                            ConfigurationProfileId = pid
+                            ConfigurationProfileId = configurationProfileId
                         };
                         ConfigurationProfileParamtersDBHelper.SaveConfigurationProfileParamter(confParam);
                         FileAddAction(confParam, file);
@@ -126,7 +126,7 @@ namespace SOLRANEX.TerminalManagement
                 }
                 if (isConfChanged)
                 {
-                    UpdateConfigrationVersion(pid, requestParameter, parameter.Label);
+                    UpdateConfigrationVersion(configurationProfileId, requestParameter, parameter.Label);
                     if (isTerminal)
                     {
                         UpdateTerminalConfigurationUpdates(terminalNodeId);
@@ -148,14 +148,14 @@ namespace SOLRANEX.TerminalManagement
                     }
                 }
 
-                var xml = ConfigurationProfilesDBHelper.ExportConfigurationXML(pid, this.workingItemName, merchantNBR);
+                var xml = ConfigurationProfilesDBHelper.ExportConfigurationXML(configurationProfileId, this.workingItemName, merchantNBR);
                 if (!string.IsNullOrWhiteSpace(xml))
                 {
                     string confHash = DataUtility.GetHashFromFile(Encoding.ASCII.GetBytes(xml));
                     byte[] compressedConf = DataUtility.Compressdata(Encoding.ASCII.GetBytes(xml));
                     string compressedConfHash = DataUtility.GetHashFromFile(compressedConf);
 
-                    var configurationProfile = ConfigurationProfilesDBHelper.GetConfigurationProfile(pid);
+                    var configurationProfile = ConfigurationProfilesDBHelper.GetConfigurationProfile(configurationProfileId);
                     if (configurationProfile != null)
                     {
                         configurationProfile.VersionMd5 = confHash;

@@ -45,7 +45,7 @@ namespace SOLRANEX.TerminalManagement
 
         public override System.Text.StringBuilder GetExportFile(T requestParameter, R responseParameter)
         {
-            var studentsExport = responseParameter.InventoryTerminals.Select(i => new
+            var inventoryTerminals = responseParameter.InventoryTerminals.Select(i => new
             {
                 Id = i.Id,
                 Serial_Number = i.SerialNumber.UnicodeSpecialCharacters(),
@@ -54,19 +54,19 @@ namespace SOLRANEX.TerminalManagement
                 Terminal_Type = i.TerminalType,
                 Deploy_Date = i.DeployDate == null ? "" : i.DeployDate.Value.ToString("dddd, MMMM d,yyyy h:mm:ss tt").UnicodeSpecialCharacters()
             });
-            System.Text.StringBuilder success = new System.Text.StringBuilder();
-            success.AppendLine("Id,Serial_Number,Purchased_Date,Status,Terminal_Type,Deploy_Date");
-            if (studentsExport.Any())
+            System.Text.StringBuilder sb = new System.Text.StringBuilder();
+            sb.AppendLine("Id,Serial_Number,Purchased_Date,Status,Terminal_Type,Deploy_Date");
+            if (inventoryTerminals.Any())
             {
-                if (studentsExport.ToList().Count > 0)
+                if (inventoryTerminals.ToList().Count > 0)
                 {
-                    foreach (var item in studentsExport)
+                    foreach (var item in inventoryTerminals)
                     {
-                        success.AppendLine($"{item.Id},{item.Serial_Number},{item.Purchased_Date},{item.Status},{item.Terminal_Type},{item.Deploy_Date}");
+                        sb.AppendLine($"{item.Id},{item.Serial_Number},{item.Purchased_Date},{item.Status},{item.Terminal_Type},{item.Deploy_Date}");
                     }
                 }
             }
-            return success;
+            return sb;
         }
     }
 }
